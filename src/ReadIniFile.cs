@@ -48,10 +48,7 @@ namespace preprocess.CommonClass
             }
             else if (sectionLine >= 0)
             {
-                int end = sectionLine + 1;
-                while (end < lines.Count && !lines[end].Trim().StartsWith("["))
-                    end++;
-                lines.Insert(end, key + "=" + value);
+                lines.Insert(SectionEnd(lines, sectionLine), key + "=" + value);
             }
             else
             {
@@ -79,13 +76,25 @@ namespace preprocess.CommonClass
         {
             if (sectionLine < 0)
                 return -1;
-            for (int i = sectionLine + 1; i < lines.Count && !lines[i].Trim().StartsWith("["); i++)
+            int end = SectionEnd(lines, sectionLine);
+            for (int i = sectionLine + 1; i < end; i++)
             {
                 int eq = lines[i].IndexOf('=');
                 if (eq > 0 && string.Equals(lines[i].Substring(0, eq).Trim(), key, StringComparison.OrdinalIgnoreCase))
                     return i;
             }
             return -1;
+        }
+
+        /// <summary>
+        /// The index of the next section line after sectionLine, or the line count when none follows.
+        /// </summary>
+        private static int SectionEnd(IList<string> lines, int sectionLine)
+        {
+            int end = sectionLine + 1;
+            while (end < lines.Count && !lines[end].Trim().StartsWith("["))
+                end++;
+            return end;
         }
     }
 }
