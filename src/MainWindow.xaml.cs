@@ -561,8 +561,8 @@ namespace FanCondrol
                 if (ScanPort_Point >= Port_cnt)
                     break;
 
-                // An exception on any port, such as a failure to open a port in use, ends the
-                // whole scan. Ports listed after it are not tried until the next call.
+                // An exception on any port, such as a failure to open a port in use, skips that
+                // port; the scan goes on with the ports listed after it.
                 try
                 {
                     try
@@ -601,7 +601,7 @@ namespace FanCondrol
                 catch
                 {
                     ScanPort_Point = ScanPort_Point + 1;
-                    break;
+                    continue;
                 }
                 ScanPort_Point = ScanPort_Point + 1;
 
