@@ -883,25 +883,27 @@ namespace FanCondrol
             {
                 bool _exist = false;
                 var rk = Registry.LocalMachine;
-                var rkApp = rk.OpenSubKey(Name, true);
                 // Opening the key for writing under HKEY_LOCAL_MACHINE normally needs
                 // administrator rights. A denial throws and ends in the catch.
-                RegistryKey localMachine = rk.OpenSubKey(Name, true) ??
-                                       rk.CreateSubKey(@"SOFTWARE").CreateSubKey("Microsoft").CreateSubKey("Windows").CreateSubKey("CurrentVersion").CreateSubKey("Run");
-                foreach (string sName in localMachine.GetValueNames())
+                using (var rkApp = rk.OpenSubKey(Name, true))
+                using (RegistryKey localMachine = rk.OpenSubKey(Name, true) ??
+                                       rk.CreateSubKey(@"SOFTWARE").CreateSubKey("Microsoft").CreateSubKey("Windows").CreateSubKey("CurrentVersion").CreateSubKey("Run"))
                 {
-                    if (sName.ToUpper() == keyName.ToUpper())
+                    foreach (string sName in localMachine.GetValueNames())
                     {
-                        if (rkApp.GetValue(keyName).ToString() != appPath)
+                        if (sName.ToUpper() == keyName.ToUpper())
                         {
-                            SelfRunning(false, keyName, appPath);
-                            return false;
+                            if (rkApp.GetValue(keyName).ToString() != appPath)
+                            {
+                                SelfRunning(false, keyName, appPath);
+                                return false;
+                            }
+                            else
+                            { return true; }
                         }
-                        else
-                        { return true; }
                     }
+                    return _exist;
                 }
-                return _exist;
             }
             catch
             { return false; }
