@@ -1936,7 +1936,7 @@ namespace FanCondrol
       
         /// <summary>
         /// Wired to Click, so it runs on both checking and unchecking. It updates the registry Run
-        /// entry and then saves the new state.
+        /// entry and then saves the state that the checkbox shows.
         /// </summary>
         private void cxb_autoStart_Checked(object sender, RoutedEventArgs e)
         {
@@ -1949,7 +1949,10 @@ namespace FanCondrol
             {
                 System_Data[7] = "False";
             }
-            FanCondrol.MainWindow.SetMeStart(cxb_autoStart.IsChecked == true);
+            // A failed registry write, such as one without rights to the Run key, turns the
+            // checkbox back, so the saved setting keeps to the entry.
+            if (!FanCondrol.MainWindow.SetMeStart(cxb_autoStart.IsChecked == true))
+                cxb_autoStart.IsChecked = !(cxb_autoStart.IsChecked == true);
             SaveConfig();
         }
     }
