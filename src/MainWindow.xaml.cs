@@ -871,7 +871,7 @@ namespace FanCondrol
             return isExit;
         }
 
-        const String Name = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        const String RunKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         /// <summary>
         /// Looks for a value in the machine-wide Run key whose name matches keyName, ignoring case.
         /// A match with a different path is deleted and reported as absent, so SetAutoStart re-adds
@@ -885,8 +885,8 @@ namespace FanCondrol
                 var rk = Registry.LocalMachine;
                 // Opening the key for writing under HKEY_LOCAL_MACHINE normally needs
                 // administrator rights. A denial throws and ends in the catch.
-                using (var rkApp = rk.OpenSubKey(Name, true))
-                using (RegistryKey localMachine = rk.OpenSubKey(Name, true) ??
+                using (var rkApp = rk.OpenSubKey(RunKeyPath, true))
+                using (RegistryKey localMachine = rk.OpenSubKey(RunKeyPath, true) ??
                                        rk.CreateSubKey(@"SOFTWARE").CreateSubKey("Microsoft").CreateSubKey("Windows").CreateSubKey("CurrentVersion").CreateSubKey("Run"))
                 {
                     foreach (string sName in localMachine.GetValueNames())
@@ -918,7 +918,7 @@ namespace FanCondrol
             try
             {
                 RegistryKey localMachine = Registry.LocalMachine;
-                RegistryKey rKey = localMachine.OpenSubKey(Name, true);
+                RegistryKey rKey = localMachine.OpenSubKey(RunKeyPath, true);
 
                 if (rKey == null)
                     localMachine.CreateSubKey(@"SOFTWARE//Microsoft//Windows//CurrentVersion//Run");
