@@ -149,7 +149,7 @@ namespace FanCondrol
         private byte revflag;
         /// <summary>
         /// While this is 0, the combo-box handlers neither save nor retime timer4. It is held at 0
-        /// while ChangeLangurage clears and refills the items, which raises selection events.
+        /// while ChangeLanguage clears and refills the items, which raises selection events.
         /// </summary>
         private int winlodaflag;
         private bool changLanguageflag;
@@ -309,7 +309,7 @@ namespace FanCondrol
 
         void cmb_dispenseSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Ignores events raised while ChangeLangurage refills the items (Clear sets
+            // Ignores events raised while ChangeLanguage refills the items (Clear sets
             // SelectedIndex to -1) or while Window_Loaded sets up the controls. This keeps those
             // transient indices from being saved.
             if (winlodaflag == 1)
@@ -361,7 +361,7 @@ namespace FanCondrol
 
         /// <summary>
         /// Maps the time combo index to seconds. Any index outside 0–8, including -1 when nothing
-        /// is selected, gives 10. The lists filled by ChangeLangurage follow the same order.
+        /// is selected, gives 10. The lists filled by ChangeLanguage follow the same order.
         /// </summary>
         int getTimeSelect()
         {
@@ -426,7 +426,7 @@ namespace FanCondrol
         /// cleared and refilled, and their selection is restored from System_Data. Callers hold
         /// winlodaflag at 0 so the resulting selection events do not save.
         /// </summary>
-        void ChangeLangurage(UInt32 flag)
+        void ChangeLanguage(UInt32 flag)
         {
             if (flag == 0)
             {
@@ -760,7 +760,7 @@ namespace FanCondrol
 
             LoadConfig();
 
-            // Data_to_ctr already calls ChangeLangurage. The second call below repeats it with the
+            // Data_to_ctr already calls ChangeLanguage. The second call below repeats it with the
             // same flag.
             Data_to_ctr();
             UInt32 l_flag = 0;
@@ -772,7 +772,7 @@ namespace FanCondrol
             {
                 l_flag = 1;
             }
-            ChangeLangurage(l_flag);
+            ChangeLanguage(l_flag);
 
             cxb_autoStart.IsChecked = ((System_Data[7] == "True") ? true : false);
             // Brings the registry Run entry in line with the saved setting at every start. It also
@@ -1832,9 +1832,9 @@ namespace FanCondrol
         void Data_to_ctr()
         {
             if (this.System_Data[0] == "Chinese")
-                ChangeLangurage(0);
+                ChangeLanguage(0);
             else
-                ChangeLangurage(1);
+                ChangeLanguage(1);
             try
             {
                 if (this.System_Data[1] == "-1")
@@ -1915,7 +1915,7 @@ namespace FanCondrol
             changLanguageflag = true;
             this.System_Data[0] = "Chinese";
             SaveConfig();
-            ChangeLangurage(0);
+            ChangeLanguage(0);
             Data_to_ctr();
             changLanguageflag = false;
             this.winlodaflag = 1;
@@ -1928,7 +1928,7 @@ namespace FanCondrol
             changLanguageflag = true;
             this.System_Data[0] = "English";
             SaveConfig();
-            ChangeLangurage(1);
+            ChangeLanguage(1);
             Data_to_ctr();
             changLanguageflag = false;
             this.winlodaflag = 1;
