@@ -151,8 +151,8 @@ namespace FanCondrol
         /// While this is 0, the combo-box handlers neither save nor retime timer4. It is held at 0
         /// while ChangeLanguage clears and refills the items, which raises selection events.
         /// </summary>
-        private int winlodaflag;
-        private bool changLanguageflag;
+        private int winloadflag;
+        private bool changeLanguageflag;
         private string softversion = "V2.0";
         private int Customer = 1;
         /// <summary>
@@ -224,7 +224,7 @@ namespace FanCondrol
             infoTimer.Start();
             infoTimer.Enabled = true;
 
-            changLanguageflag = true;
+            changeLanguageflag = true;
             // FindResource throws if the key is missing. The cast yields null if the resource has
             // another type, and the next line would then fail.
             progbar = this.FindResource("sni") as ProgressBarBinding;
@@ -312,7 +312,7 @@ namespace FanCondrol
             // Ignores events raised while ChangeLanguage refills the items (Clear sets
             // SelectedIndex to -1) or while Window_Loaded sets up the controls. This keeps those
             // transient indices from being saved.
-            if (winlodaflag == 1)
+            if (winloadflag == 1)
             {
                 // Index 2 is the combined mode, which needs timer4 to alternate dis_select.
                 // Indices 0 and 1 send a fixed mode byte, so the timer is stopped.
@@ -328,7 +328,7 @@ namespace FanCondrol
 
         void cmb_time_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-           if(winlodaflag == 1)
+           if(winloadflag == 1)
            {
                // getTimeSelect returns 5 to 60 seconds, which fits an sbyte. Times 1000 this gives
                // milliseconds; for example index 3 → 20 → 20000 ms.
@@ -424,7 +424,7 @@ namespace FanCondrol
         /// <summary>
         /// Flag 0 selects Chinese labels and any other value selects English. Both combo boxes are
         /// cleared and refilled, and their selection is restored from System_Data. Callers hold
-        /// winlodaflag at 0 so the resulting selection events do not save.
+        /// winloadflag at 0 so the resulting selection events do not save.
         /// </summary>
         void ChangeLanguage(UInt32 flag)
         {
@@ -720,12 +720,12 @@ namespace FanCondrol
 
         /// <summary>
         /// Startup order matters. The settings load before the controls are filled, uSB_Info exists
-        /// before the Work thread starts, and winlodaflag becomes 1 last, so the setup's own
+        /// before the Work thread starts, and winloadflag becomes 1 last, so the setup's own
         /// selection changes are not treated as user edits.
         /// </summary>
         void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            changLanguageflag = true;
+            changeLanguageflag = true;
 
             // Setting the RealTime class normally needs administrator rights. Without them Windows
             // grants a lower class.
@@ -836,8 +836,8 @@ namespace FanCondrol
             // icon.
             this.Hide();
             this.Opacity = 1;
-            this.changLanguageflag = false;
-            this.winlodaflag = 1;
+            this.changeLanguageflag = false;
+            this.winloadflag = 1;
 
 
         }
@@ -1905,33 +1905,33 @@ namespace FanCondrol
 
         }
         /// <summary>
-        /// winlodaflag is held at 0 while the combo boxes are rebuilt in the new language, so their
+        /// winloadflag is held at 0 while the combo boxes are rebuilt in the new language, so their
         /// selection events neither save nor retime timer4. The language choice is saved before the
         /// rebuild.
         /// </summary>
         private void subitem_seltct_cn_Click(object sender, RoutedEventArgs e)
         {
-            this.winlodaflag = 0;
-            changLanguageflag = true;
+            this.winloadflag = 0;
+            changeLanguageflag = true;
             this.System_Data[0] = "Chinese";
             SaveConfig();
             ChangeLanguage(0);
             Data_to_ctr();
-            changLanguageflag = false;
-            this.winlodaflag = 1;
+            changeLanguageflag = false;
+            this.winloadflag = 1;
 
         }
 
         private void subitem_seltct_en_Click(object sender, RoutedEventArgs e)
         {
-            this.winlodaflag = 0;
-            changLanguageflag = true;
+            this.winloadflag = 0;
+            changeLanguageflag = true;
             this.System_Data[0] = "English";
             SaveConfig();
             ChangeLanguage(1);
             Data_to_ctr();
-            changLanguageflag = false;
-            this.winlodaflag = 1;
+            changeLanguageflag = false;
+            this.winloadflag = 1;
         }
       
         /// <summary>
