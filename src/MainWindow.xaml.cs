@@ -38,7 +38,7 @@ namespace FanCondrol
         /// mode byte that Work sends alternates between the values used for modes 0 and 1, at the
         /// chosen switch interval.
         /// </summary>
-        private System.Timers.Timer timer4;
+        private System.Timers.Timer dispSwitchTimer;
         /// <summary>
         /// Refreshes the connected-device count label once a second, in the language stored in
         /// System_Data[0].
@@ -130,7 +130,7 @@ namespace FanCondrol
         /// </summary>
         private int sentCnt;
         private System.Threading.Thread guiThread;
-        private System.Threading.Thread myThread;
+        private System.Threading.Thread workThread;
         /// <summary>
         /// Created in Window_Loaded before the Work thread starts, because Connect_Dev and Work
         /// call it straight away.
@@ -148,8 +148,9 @@ namespace FanCondrol
         /// </summary>
         private byte revflag;
         /// <summary>
-        /// While this is 0, the combo-box handlers neither save nor retime timer4. It is held at 0
-        /// while ChangeLanguage clears and refills the items, which raises selection events.
+        /// While this is 0, the combo-box handlers neither save nor retime dispSwitchTimer. It is
+        /// held at 0 while ChangeLanguage clears and refills the items, which raises selection
+        /// events.
         /// </summary>
         private int winloadflag;
         private bool changeLanguageflag;
@@ -206,15 +207,15 @@ namespace FanCondrol
             // A System.Timers.Timer raises Elapsed on a thread-pool thread. Handlers that touch
             // controls therefore go through Dispatcher.
             monitTimer = new System.Timers.Timer();
-            monitTimer.Elapsed += new System.Timers.ElapsedEventHandler(monitTimer2_Elapsed);
+            monitTimer.Elapsed += new System.Timers.ElapsedEventHandler(monitTimer_Elapsed);
             monitTimer.Interval = 50;
             monitTimer.Start();
             monitTimer.Enabled = false;
 
-            timer4 = new System.Timers.Timer();
-            timer4.Elapsed += new System.Timers.ElapsedEventHandler(Timer4_Elapsed);
-            timer4.Interval = 500;
-            timer4.Enabled = false;
+            dispSwitchTimer = new System.Timers.Timer();
+            dispSwitchTimer.Elapsed += new System.Timers.ElapsedEventHandler(dispSwitchTimer_Elapsed);
+            dispSwitchTimer.Interval = 500;
+            dispSwitchTimer.Enabled = false;
 
             // Setting both Start and Enabled leaves the timer running from construction onward.
             // Its handler reads PortName_cnt, which the Work thread updates.
@@ -265,7 +266,7 @@ namespace FanCondrol
             serialPort4 = new System.IO.Ports.SerialPort();
         }
 
-         void Timer4_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+         void dispSwitchTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Alternates on every tick, for example 0x40 → 0x80 → 0x40. Combined with a 10 s
             // interval, each value is sent for 10 s at a time.
@@ -291,7 +292,7 @@ namespace FanCondrol
            }));
         }
 
-        void monitTimer2_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        void monitTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Produces a sawtooth: once the value has passed 1.0 it restarts at 0, then adds 0.01.
             // With 50 ms ticks, one sweep takes about 5 s.
@@ -314,12 +315,13 @@ namespace FanCondrol
             // transient indices from being saved.
             if (winloadflag == 1)
             {
-                // Index 2 is the combined mode, which needs timer4 to alternate dis_select.
+                // Index 2 is the combined mode, which needs dispSwitchTimer to alternate
+                // dis_select.
                 // Indices 0 and 1 send a fixed mode byte, so the timer is stopped.
                 if (this.cmb_dispenseSelect.SelectedIndex == 2)
-                    this.timer4.Enabled = true;
+                    this.dispSwitchTimer.Enabled = true;
                 else
-                    this.timer4.Enabled = false;
+                    this.dispSwitchTimer.Enabled = false;
 
                 System_Data[1] = this.cmb_dispenseSelect.SelectedIndex.ToString();
                 SaveConfig();
@@ -332,7 +334,7 @@ namespace FanCondrol
            {
                // getTimeSelect returns 5 to 60 seconds, which fits an sbyte. Times 1000 this gives
                // milliseconds; for example index 3 → 20 → 20000 ms.
-               this.timer4.Interval = Convert.ToSByte(this.getTimeSelect())*1000;    
+               this.dispSwitchTimer.Interval = Convert.ToSByte(this.getTimeSelect())*1000;    
                System_Data[2] = this.cmb_timeSelect.SelectedIndex.ToString();
                SaveConfig();
            }
@@ -811,8 +813,8 @@ namespace FanCondrol
             this.cmb_timeSelect.SelectedIndex = c_time;
             // getTimeSelect(c_time) gives seconds. For example c_time 1 → 10 → 10000 ms between
             // dis_select flips.
-            this.timer4.Interval = getTimeSelect(c_time) * 1000;
-            this.timer4.Enabled = (c_combox == 2);
+            this.dispSwitchTimer.Interval = getTimeSelect(c_time) * 1000;
+            this.dispSwitchTimer.Enabled = (c_combox == 2);
 
             // The CPU, GPU and motherboard groups are enabled. guiUpdate looks for those three
             // hardware types.
@@ -825,9 +827,9 @@ namespace FanCondrol
 
             // Both loops never return, and these are foreground threads. The process therefore
             // ends only through Environment.Exit in MenuItem_exit_Click.
-            this.myThread = new System.Threading.Thread(this.Work);
-            myThread.Priority = System.Threading.ThreadPriority.Highest;
-            myThread.Start();
+            this.workThread = new System.Threading.Thread(this.Work);
+            workThread.Priority = System.Threading.ThreadPriority.Highest;
+            workThread.Start();
 
             guiThread = new System.Threading.Thread(this.guiUpdate);
             guiThread.Priority = System.Threading.ThreadPriority.Highest;
@@ -1586,7 +1588,7 @@ namespace FanCondrol
 
                             tx_data[2] = 0x00;
                             // Mode 0 always sends 0x40 and mode 1 always sends 0x80. Mode 2 sends
-                            // whichever of the two timer4 last chose.
+                            // whichever of the two dispSwitchTimer last chose.
                             if (System_Data[1] == "0")
                                 tx_data[2] |= 0x40;
                             else if (System_Data[1] == "1")
@@ -1906,8 +1908,8 @@ namespace FanCondrol
         }
         /// <summary>
         /// winloadflag is held at 0 while the combo boxes are rebuilt in the new language, so their
-        /// selection events neither save nor retime timer4. The language choice is saved before the
-        /// rebuild.
+        /// selection events neither save nor retime dispSwitchTimer. The language choice is saved
+        /// before the rebuild.
         /// </summary>
         private void subitem_seltct_cn_Click(object sender, RoutedEventArgs e)
         {
