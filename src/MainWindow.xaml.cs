@@ -367,29 +367,29 @@ namespace FanCondrol
         /// </summary>
         int getTimeSelect()
         {
-            int min = 0;
+            int seconds = 0;
             try
             {
                 switch (this.cmb_timeSelect.SelectedIndex)
                 {
-                    case 0: min = 5; break;
-                    case 1: min = 10; break;
-                    case 2: min = 15; break;
-                    case 3: min = 20; break;
-                    case 4: min = 25; break;
-                    case 5: min = 30; break;
-                    case 6: min = 40; break;
-                    case 7: min = 50; break;
-                    case 8: min = 60; break;
+                    case 0: seconds = 5; break;
+                    case 1: seconds = 10; break;
+                    case 2: seconds = 15; break;
+                    case 3: seconds = 20; break;
+                    case 4: seconds = 25; break;
+                    case 5: seconds = 30; break;
+                    case 6: seconds = 40; break;
+                    case 7: seconds = 50; break;
+                    case 8: seconds = 60; break;
 
-                    default: min = 10; break;
+                    default: seconds = 10; break;
                 }
             }
             catch
             {
-                min = 10; ;
+                seconds = 10;
             }
-            return min;
+            return seconds;
         }
         /// <summary>
         /// Same mapping as the parameterless overload, but it takes the index directly.
@@ -397,29 +397,29 @@ namespace FanCondrol
         /// </summary>
         int getTimeSelect(int index)
         {
-            int min = 0;
+            int seconds = 0;
             try
             {
                 switch (index)
                 {
-                    case 0: min = 5; break;
-                    case 1: min = 10; break;
-                    case 2: min = 15; break;
-                    case 3: min = 20; break;
-                    case 4: min = 25; break;
-                    case 5: min = 30; break;
-                    case 6: min = 40; break;
-                    case 7: min = 50; break;
-                    case 8: min = 60; break;
+                    case 0: seconds = 5; break;
+                    case 1: seconds = 10; break;
+                    case 2: seconds = 15; break;
+                    case 3: seconds = 20; break;
+                    case 4: seconds = 25; break;
+                    case 5: seconds = 30; break;
+                    case 6: seconds = 40; break;
+                    case 7: seconds = 50; break;
+                    case 8: seconds = 60; break;
 
-                    default: min = 10; break;
+                    default: seconds = 10; break;
                 }
             }
             catch
             {
-                min = 10; ;
+                seconds = 10;
             }
-            return min;
+            return seconds;
 
         }
 
@@ -615,12 +615,12 @@ namespace FanCondrol
         /// Busy-waits on the referenced flag. It returns 0 as soon as the flag is non-zero, or 1
         /// once timeOut milliseconds have passed since the call started.
         /// </summary>
-        byte monitCommand(ref byte single, int timeOut)
+        byte monitCommand(ref byte flag, int timeOut)
         {
             DateTime time_out = System.DateTime.Now;
             while (true)
             {
-                if (single != 0)
+                if (flag != 0)
                 {
                     return 0;//连接成功
                 }
@@ -861,16 +861,16 @@ namespace FanCondrol
         /// </summary>
         public static bool SetAutoStart(bool onOff, string appName, string appPath)
         {
-            bool isExit = true;
+            bool succeeded = true;
             if (!IsExistKey(appName, appPath) && onOff)
             {
-                isExit = FanCondrol.MainWindow.SelfRunning(onOff, appName, appPath);
+                succeeded = FanCondrol.MainWindow.SelfRunning(onOff, appName, appPath);
             }
             else if (IsExistKey(appName, appPath) && !onOff)
             {
-                isExit = FanCondrol.MainWindow.SelfRunning(onOff, appName, appPath);
+                succeeded = FanCondrol.MainWindow.SelfRunning(onOff, appName, appPath);
             }
-            return isExit;
+            return succeeded;
         }
 
         const String RunKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
@@ -1125,9 +1125,9 @@ namespace FanCondrol
                                 for (int j = 0; j < myComputer.Hardware[i].Sensors.Length; j++)
                                 {
                                     // Reads the clock of the first core under either sensor name.
-                                    // g_temp is the clock in hundreds of MHz, for example 4567 →
-                                    // 45, shown as "4.5GHz". The bar shows the current clock as a
-                                    // percentage of the sensor's recorded maximum.
+                                    // clk_tenthGHz is the clock in hundreds of MHz, for example
+                                    // 4567 → 45, shown as "4.5GHz". The bar shows the current
+                                    // clock as a percentage of the sensor's recorded maximum.
                                     if (myComputer.Hardware[i].Sensors[j].SensorType == SensorType.Clock)
                                     {
                                         if (myComputer.Hardware[i].Sensors[j].Name=="Core #1")
@@ -1135,15 +1135,15 @@ namespace FanCondrol
                                             CPU_Info_CLK = (int)(myComputer.Hardware[i].Sensors[j].Value.Value);
                                             float clk_max = (int)(myComputer.Hardware[i].Sensors[j].Max.Value);
                                             gui_sta++;
-                                            int g_temp = (Convert.ToInt32(CPU_Info_CLK) / (100));
-                                            if (g_temp > 9999)
-                                                g_temp = 9999;
-                                            if (g_temp > 10000 || g_temp < 0)
-                                                g_temp = 0000;
+                                            int clk_tenthGHz = (Convert.ToInt32(CPU_Info_CLK) / (100));
+                                            if (clk_tenthGHz > 9999)
+                                                clk_tenthGHz = 9999;
+                                            if (clk_tenthGHz > 10000 || clk_tenthGHz < 0)
+                                                clk_tenthGHz = 0000;
 
                                             this.Dispatcher.BeginInvoke(new Action(() =>
                                             {
-                                                this.txb_cpuClk.Text = (Convert.ToDouble(g_temp) / 10).ToString() + "GHz";
+                                                this.txb_cpuClk.Text = (Convert.ToDouble(clk_tenthGHz) / 10).ToString() + "GHz";
                                                 if (clk_max > 0)
                                                 {
                                                     this.pb_cpuClk.Value = ((CPU_Info_CLK / (clk_max)) * 100);
@@ -1156,15 +1156,15 @@ namespace FanCondrol
                                             CPU_Info_CLK = (int)(myComputer.Hardware[i].Sensors[j].Value.Value);
                                             float clk_max = (int)(myComputer.Hardware[i].Sensors[j].Max.Value);
                                             gui_sta++;
-                                            int g_temp = (Convert.ToInt32(CPU_Info_CLK) / (100));
-                                            if (g_temp > 9999)
-                                                g_temp = 9999;
-                                            if (g_temp > 10000 || g_temp < 0)
-                                                g_temp = 0000;
+                                            int clk_tenthGHz = (Convert.ToInt32(CPU_Info_CLK) / (100));
+                                            if (clk_tenthGHz > 9999)
+                                                clk_tenthGHz = 9999;
+                                            if (clk_tenthGHz > 10000 || clk_tenthGHz < 0)
+                                                clk_tenthGHz = 0000;
 
                                             this.Dispatcher.BeginInvoke(new Action(() =>
                                             {
-                                                this.txb_cpuClk.Text = (Convert.ToDouble(g_temp) / 10).ToString() + "GHz";
+                                                this.txb_cpuClk.Text = (Convert.ToDouble(clk_tenthGHz) / 10).ToString() + "GHz";
                                                 if (clk_max > 0)
                                                 {
                                                     this.pb_cpuClk.Value = ((CPU_Info_CLK / (clk_max)) * 100);
