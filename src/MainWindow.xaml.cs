@@ -62,7 +62,7 @@ namespace FanCondrol
         /// scan, and Work compares a fresh query against it to notice devices being plugged in or
         /// removed.
         /// </summary>
-        private string[] ArryPort;
+        private string[] ArrayPort;
         private int Port_cnt;
         private int ScanPort_Point;
         /// <summary>
@@ -552,8 +552,8 @@ namespace FanCondrol
 
             // The returned names become the candidate ports. Their count is kept in Port_cnt, and
             // Work compares it against later queries to decide when to rescan.
-            ArryPort = uSB_Info.GetCOMFromPIDVID(0x1A86, 0x5722);
-            Port_cnt = ArryPort.Length;
+            ArrayPort = uSB_Info.GetCOMFromPIDVID(0x1A86, 0x5722);
+            Port_cnt = ArrayPort.Length;
             ScanPort_Point = 0;
             // Starts the send counter fresh so a new scan is not cut short by writes counted
             // against an earlier device set.
@@ -575,7 +575,7 @@ namespace FanCondrol
                         }
                     }
                     catch { }
-                    serialPort1.PortName = ArryPort[ScanPort_Point];
+                    serialPort1.PortName = ArrayPort[ScanPort_Point];
                     serialPort1.Open();
 
                     // Only the low 32 bits of the tick count are used. Example: ticks ending in
@@ -1542,10 +1542,10 @@ namespace FanCondrol
 
 
 
-                    ArryPort = uSB_Info.GetCOMFromPIDVID(0x1A86, 0x5722);
+                    ArrayPort = uSB_Info.GetCOMFromPIDVID(0x1A86, 0x5722);
                     // A different number of matching ports means a device was added or removed.
                     // Clearing the count makes the next inner pass rescan.
-                    if (ArryPort.Length != Port_cnt)
+                    if (ArrayPort.Length != Port_cnt)
                     {
                         PortName_cnt = 0;
                     }
