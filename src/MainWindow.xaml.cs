@@ -650,15 +650,6 @@ namespace FanCondrol
                 {
                     byte[] res_data = new byte[20];
                     serialPort1.Read(res_data, 0, ReceLen);
-                    for (int sc = 0; sc < ReceLen; sc++)
-                    {
-                        string res_Str = Convert.ToString(res_data[sc], 16).ToUpper();
-                        if (res_Str.Length == 1)
-                        {
-                            res_Str = "0" + res_Str;
-                        }
-
-                    }
                     //解密
                     for (int i = 0; i < 4; i++)
                     {
@@ -731,9 +722,8 @@ namespace FanCondrol
 
             // Setting the RealTime class normally needs administrator rights. Without them Windows
             // grants a lower class.
-            Process tp = Process.GetCurrentProcess();
             // 设置进程优先级
-            tp.PriorityClass = ProcessPriorityClass.RealTime;
+            Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.RealTime;
 
 
             Signal[0] = 0x31;//1
@@ -851,7 +841,6 @@ namespace FanCondrol
         {
             String exeName = Process.GetCurrentProcess().MainModule.ModuleName;
             String appPath = Process.GetCurrentProcess().MainModule.FileName;
-            String strPcName = Process.GetCurrentProcess().ProcessName;
             return FanCondrol.MainWindow.SetAutoStart(onOff, exeName, appPath);
         }
 
@@ -883,7 +872,6 @@ namespace FanCondrol
         {
             try
             {
-                bool _exist = false;
                 var rk = Registry.LocalMachine;
                 // Opening the key for writing under HKEY_LOCAL_MACHINE normally needs
                 // administrator rights. A denial throws and ends in the catch.
@@ -904,7 +892,7 @@ namespace FanCondrol
                             { return true; }
                         }
                     }
-                    return _exist;
+                    return false;
                 }
             }
             catch
@@ -943,9 +931,8 @@ namespace FanCondrol
                     }
                 }
             }
-            catch (Exception ex)
+            catch
             {
-                string cc = ex.Message;
                 return false;
             }
             return true;
@@ -1361,7 +1348,6 @@ namespace FanCondrol
                             wave_temp[k] = wave_temp[k + 1];
                             wave_usage[k] = wave_usage[k + 1];
                         }
-                        wave_temp[91] = wave_temp[91];
                     }
                     else
                     {
