@@ -332,9 +332,9 @@ namespace FanCondrol
         {
            if(winloadflag == 1)
            {
-               // getTimeSelect returns 5 to 60 seconds, which fits an sbyte. Times 1000 this gives
-               // milliseconds; for example index 3 → 20 → 20000 ms.
-               this.dispSwitchTimer.Interval = Convert.ToSByte(this.getTimeSelect())*1000;    
+               // getTimeSelect returns 5 to 60 seconds. Times 1000 this gives milliseconds; for
+               // example index 3 → 20 → 20000 ms.
+               this.dispSwitchTimer.Interval = this.getTimeSelect()*1000;    
                System_Data[2] = this.cmb_timeSelect.SelectedIndex.ToString();
                SaveConfig();
            }
@@ -766,10 +766,10 @@ namespace FanCondrol
             }
             ChangeLanguage(l_flag);
 
-            cxb_autoStart.IsChecked = ((System_Data[7] == "True") ? true : false);
+            cxb_autoStart.IsChecked = (System_Data[7] == "True");
             // Brings the registry Run entry in line with the saved setting at every start. It also
             // rewrites the entry if the executable path has changed.
-            FanCondrol.MainWindow.SetMeStart((System_Data[7] == "True") ? true : false);
+            FanCondrol.MainWindow.SetMeStart(System_Data[7] == "True");
 
             int c_combox = 0;
             try
