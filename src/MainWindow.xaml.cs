@@ -769,7 +769,7 @@ namespace FanCondrol
             cxb_autoStart.IsChecked = (System_Data[7] == "True");
             // Brings the registry Run entry in line with the saved setting at every start. It also
             // rewrites the entry if the executable path has changed.
-            FanCondrol.MainWindow.SetMeStart(System_Data[7] == "True");
+            SetMeStart(System_Data[7] == "True");
 
             int c_combox = 0;
             try
@@ -841,7 +841,7 @@ namespace FanCondrol
         {
             String exeName = Process.GetCurrentProcess().MainModule.ModuleName;
             String appPath = Process.GetCurrentProcess().MainModule.FileName;
-            return FanCondrol.MainWindow.SetAutoStart(onOff, exeName, appPath);
+            return SetAutoStart(onOff, exeName, appPath);
         }
 
         /// <summary>
@@ -853,11 +853,11 @@ namespace FanCondrol
             bool succeeded = true;
             if (!IsExistKey(appName, appPath) && onOff)
             {
-                succeeded = FanCondrol.MainWindow.SelfRunning(onOff, appName, appPath);
+                succeeded = SelfRunning(onOff, appName, appPath);
             }
             else if (IsExistKey(appName, appPath) && !onOff)
             {
-                succeeded = FanCondrol.MainWindow.SelfRunning(onOff, appName, appPath);
+                succeeded = SelfRunning(onOff, appName, appPath);
             }
             return succeeded;
         }
@@ -1939,7 +1939,7 @@ namespace FanCondrol
             }
             // A failed registry write, such as one without rights to the Run key, turns the
             // checkbox back, so the saved setting keeps to the entry.
-            if (!FanCondrol.MainWindow.SetMeStart(cxb_autoStart.IsChecked == true))
+            if (!SetMeStart(cxb_autoStart.IsChecked == true))
                 cxb_autoStart.IsChecked = !(cxb_autoStart.IsChecked == true);
             SaveConfig();
         }
