@@ -155,7 +155,7 @@ namespace FanCondrol
         private int winloadflag;
         private bool changeLanguageflag;
         private string softversion = "V2.0";
-        private int Customer = 1;
+        private int Customer = Customer_Zalvolia;
         /// <summary>
         /// Slot 0 holds the language ("Chinese" or anything else for English). Slot 1 holds the
         /// display mode index, slot 2 the switch-time index, and slot 7 the autostart state as
