@@ -1402,8 +1402,8 @@ namespace FanCondrol
         void DrawWave()
         {
           
-                int horizontalLineNum = 10;
-                int verticalLineNum = 11;
+                int verticalLineNum = 10;
+                int horizontalLineNum = 11;
 
             
                 // The bitmap matches the Image size of 420×167 at 96 DPI, so one drawing unit
@@ -1415,35 +1415,35 @@ namespace FanCondrol
                 
                 using (var dc = dv.RenderOpen())
                 {
-                    SolidColorBrush brush2 = new SolidColorBrush(Colors.Brown);
-                    SolidColorBrush brush5 = new SolidColorBrush(Colors.Red);
-                    SolidColorBrush brush6 = new SolidColorBrush(Colors.LightGreen);
+                    SolidColorBrush gridBrush = new SolidColorBrush(Colors.Brown);
+                    SolidColorBrush tempLegendBrush = new SolidColorBrush(Colors.Red);
+                    SolidColorBrush usageLegendBrush = new SolidColorBrush(Colors.LightGreen);
 
                     // The legend swatches sit 80 to 50 px from the right edge, and their labels
                     // start at 50 px from the right.
-                    dc.DrawLine(new Pen(brush5, 4), new Point(this.image.Width - 80, 13), new Point(this.image.Width - 50, 13));
-                    dc.DrawLine(new Pen(brush6, 4), new Point(this.image.Width - 80, 25), new Point(this.image.Width - 50, 25));
-                    OnRender(dc, "CPU Temp", (int)this.image.Width - 50, 8, Color.FromArgb(255, 26, 31, 38), false,6);
-                    OnRender(dc, "CPU Usage", (int)this.image.Width - 50, 20, Color.FromArgb(255, 26, 31, 38), false,6);
+                    dc.DrawLine(new Pen(tempLegendBrush, 4), new Point(this.image.Width - 80, 13), new Point(this.image.Width - 50, 13));
+                    dc.DrawLine(new Pen(usageLegendBrush, 4), new Point(this.image.Width - 80, 25), new Point(this.image.Width - 50, 25));
+                    DrawLabel(dc, "CPU Temp", (int)this.image.Width - 50, 8, Color.FromArgb(255, 26, 31, 38), false,6);
+                    DrawLabel(dc, "CPU Usage", (int)this.image.Width - 50, 20, Color.FromArgb(255, 26, 31, 38), false,6);
 
 
                     // 画垂直线
-                    for (int i = 0; i < horizontalLineNum; i++)
+                    for (int i = 0; i < verticalLineNum; i++)
                     {
-                        dc.DrawLine(new Pen(brush2, 0.5), new Point((i + 1) * this.image.Width / horizontalLineNum, 0),
-                            new Point((i + 1) * this.image.Width / horizontalLineNum, this.image.Height));
+                        dc.DrawLine(new Pen(gridBrush, 0.5), new Point((i + 1) * this.image.Width / verticalLineNum, 0),
+                            new Point((i + 1) * this.image.Width / verticalLineNum, this.image.Height));
                     }
 
                     // 画水平线
-                    float yScaleWidth = (float)((image.Height - 7) / (verticalLineNum - 1));
+                    float yScaleWidth = (float)((image.Height - 7) / (horizontalLineNum - 1));
                     double y = this.image.Height;
-                    for (int i = 0; i < verticalLineNum; i++)
+                    for (int i = 0; i < horizontalLineNum; i++)
                     {
                         if (i > 0)
                         {
-                            OnRender(dc, (i * 10) + "", 0, (int)(y - i * yScaleWidth - 5), Colors.YellowGreen, true,6);
+                            DrawLabel(dc, (i * 10) + "", 0, (int)(y - i * yScaleWidth - 5), Colors.YellowGreen, true,6);
                         }
-                        dc.DrawLine(new Pen(brush2, 0.5), new Point(0, y - i * yScaleWidth), new Point(this.image.Width, y - i * yScaleWidth));
+                        dc.DrawLine(new Pen(gridBrush, 0.5), new Point(0, y - i * yScaleWidth), new Point(this.image.Width, y - i * yScaleWidth));
                     }
 
                     // There are wave_point − 1 segments, each from sample i to i + 1. A full chart
@@ -1452,8 +1452,8 @@ namespace FanCondrol
                     {
                         int x1 = i * 6;
                         int x2 = x1 + 6;
-                        SolidColorBrush brush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
-                        SolidColorBrush brush2_ = new SolidColorBrush(Colors.LightGreen);
+                        SolidColorBrush tempLineBrush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
+                        SolidColorBrush usageLineBrush = new SolidColorBrush(Colors.LightGreen);
 
                         // The temperature height is clipped to the image height. Usage needs no
                         // clip because it is already capped at 100, which is 160 px.
@@ -1463,8 +1463,8 @@ namespace FanCondrol
                         double py2 = Convert.ToInt32(wave_temp[i + 1] * 1.6);
                        if (py2 > image.Height)
                             py2 = image.Height;
-                        dc.DrawLine(new Pen(brush, 1.5), new Point(x1, image.Height - py1), new Point(x2, image.Height - py2));
-                        dc.DrawLine(new Pen(brush2_, 1.5), new Point(x1, image.Height - Convert.ToInt32(wave_usage[i] * 1.6)), new Point(x2, image.Height - Convert.ToInt32(wave_usage[i + 1] * 1.6)));
+                        dc.DrawLine(new Pen(tempLineBrush, 1.5), new Point(x1, image.Height - py1), new Point(x2, image.Height - py2));
+                        dc.DrawLine(new Pen(usageLineBrush, 1.5), new Point(x1, image.Height - Convert.ToInt32(wave_usage[i] * 1.6)), new Point(x2, image.Height - Convert.ToInt32(wave_usage[i + 1] * 1.6)));
                     }
                 }
 
@@ -1474,10 +1474,10 @@ namespace FanCondrol
         }
         /// <summary>
         /// Draws a short label at (x, y). The font size is given in points and converted to
-        /// device-independent units by × 4/3, so 6 becomes 8. isGran fades the colour to black from
-        /// top to bottom, while a two-stop brush of the same colour gives solid text.
+        /// device-independent units by × 4/3, so 6 becomes 8. isGradient fades the colour to black
+        /// from top to bottom, while a two-stop brush of the same colour gives solid text.
         /// </summary>
-        private void OnRender(DrawingContext drawingContext, string text, int x, int y, Color cl, bool isGran,int fontsize)
+        private void DrawLabel(DrawingContext drawingContext, string text, int x, int y, Color cl, bool isGradient,int fontsize)
         {
 
             FormattedText formattedText = new FormattedText(
@@ -1492,7 +1492,7 @@ namespace FanCondrol
             formattedText.MaxTextHeight = 100;
             formattedText.SetFontSize(fontsize*(4.0/3.0));
             
-               if (isGran)
+               if (isGradient)
             formattedText.SetForegroundBrush(new LinearGradientBrush(cl,Colors.Black, 90.0));
             else
                 formattedText.SetForegroundBrush(new LinearGradientBrush(cl, cl, 90.0));
