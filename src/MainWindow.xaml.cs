@@ -135,7 +135,7 @@ namespace FanCondrol
         /// Created in Window_Loaded before the Work thread starts, because Connect_Dev and Work
         /// call it straight away.
         /// </summary>
-        private USB_info uSB_Info;
+        private USB_info usbInfo;
         /// <summary>
         /// 0 shows and sends Celsius, 1 converts both to Fahrenheit. The value itself is sent in
         /// byte 11 of the frame.
@@ -552,7 +552,7 @@ namespace FanCondrol
 
             // The returned names become the candidate ports. Their count is kept in Port_cnt, and
             // Work compares it against later queries to decide when to rescan.
-            ArrayPort = uSB_Info.GetCOMFromPIDVID(0x1A86, 0x5722);
+            ArrayPort = usbInfo.GetCOMFromPIDVID(0x1A86, 0x5722);
             Port_cnt = ArrayPort.Length;
             ScanPort_Point = 0;
             // Starts the send counter fresh so a new scan is not cut short by writes counted
@@ -712,7 +712,7 @@ namespace FanCondrol
         }
 
         /// <summary>
-        /// Startup order matters. The settings load before the controls are filled, uSB_Info exists
+        /// Startup order matters. The settings load before the controls are filled, usbInfo exists
         /// before the Work thread starts, and winloadflag becomes 1 last, so the setup's own
         /// selection changes are not treated as user edits.
         /// </summary>
@@ -755,16 +755,16 @@ namespace FanCondrol
             // Data_to_ctr already calls ChangeLanguage. The second call below repeats it with the
             // same flag.
             Data_to_ctr();
-            UInt32 l_flag = 0;
+            UInt32 lang_flag = 0;
             if (System_Data[0] == "Chinese")
             {
-                l_flag = 0;
+                lang_flag = 0;
             }
             else
             {
-                l_flag = 1;
+                lang_flag = 1;
             }
-            ChangeLanguage(l_flag);
+            ChangeLanguage(lang_flag);
 
             cxb_autoStart.IsChecked = (System_Data[7] == "True");
             // Brings the registry Run entry in line with the saved setting at every start. It also
@@ -813,7 +813,7 @@ namespace FanCondrol
             myComputer.IsGpuEnabled = true;
             myComputer.IsMotherboardEnabled = true;
 
-            uSB_Info = new USB_info();
+            usbInfo = new USB_info();
 
             // Both loops never return, and these are foreground threads. The process therefore
             // ends only through Environment.Exit in MenuItem_exit_Click.
@@ -876,10 +876,10 @@ namespace FanCondrol
                 // Opening the key for writing under HKEY_LOCAL_MACHINE normally needs
                 // administrator rights. A denial throws and ends in the catch.
                 using (var rkApp = rk.OpenSubKey(RunKeyPath, true))
-                using (RegistryKey localMachine = rk.OpenSubKey(RunKeyPath, true) ??
+                using (RegistryKey rkRun = rk.OpenSubKey(RunKeyPath, true) ??
                                        rk.CreateSubKey(@"SOFTWARE").CreateSubKey("Microsoft").CreateSubKey("Windows").CreateSubKey("CurrentVersion").CreateSubKey("Run"))
                 {
-                    foreach (string sName in localMachine.GetValueNames())
+                    foreach (string sName in rkRun.GetValueNames())
                     {
                         if (sName.ToUpper() == keyName.ToUpper())
                         {
@@ -966,13 +966,13 @@ namespace FanCondrol
                 catch { }
 
 
-                // jindex rises after every hardware entry. The CPU branch therefore runs only when
-                // the CPU is the first entry in Hardware.
-                int jindex = 0;
+                // hw_count rises after every hardware entry. The CPU branch therefore runs only
+                // when the CPU is the first entry in Hardware.
+                int hw_count = 0;
 
                 for (int i = 0; i < myComputer.Hardware.Count; i++)
                 {
-                    if (myComputer.Hardware[i].HardwareType == HardwareType.Cpu&& jindex==0)
+                    if (myComputer.Hardware[i].HardwareType == HardwareType.Cpu&& hw_count==0)
                     {
                         {
                             try
@@ -1205,7 +1205,7 @@ namespace FanCondrol
 
                         }
                     }
-                    jindex++;
+                    hw_count++;
                     // The fan speed is taken from the first fan sensor with a non-zero reading,
                     // searched across the motherboard's sub-devices. If none reads above 0,
                     // CPU_Fan_RPM keeps the last value read, which can be 0.
@@ -1528,7 +1528,7 @@ namespace FanCondrol
 
 
 
-                    ArrayPort = uSB_Info.GetCOMFromPIDVID(0x1A86, 0x5722);
+                    ArrayPort = usbInfo.GetCOMFromPIDVID(0x1A86, 0x5722);
                     // A different number of matching ports means a device was added or removed.
                     // Clearing the count makes the next inner pass rescan.
                     if (ArrayPort.Length != Port_cnt)
