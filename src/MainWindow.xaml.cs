@@ -8,7 +8,6 @@
  * System_Data and SaveConfig writes them whenever a control changes.
  */
 using System;
-using System.CodeDom;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
